@@ -12,6 +12,8 @@ namespace snes_app_loader.Tests
     {
         private readonly string folder = Directory.CreateTempSubdirectory().FullName;
 
+        private string output => Path.Combine(folder, "flash.bin");
+
         public void Dispose() => Directory.Delete(folder, true);
 
         private string image(string name, byte[] data)
@@ -21,10 +23,10 @@ namespace snes_app_loader.Tests
             return path;
         }
 
-        private string upload(string output, params string[] loaderArgs)
+        private string upload(string outFile, params string[] loaderArgs)
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            foreach (string arg in new[] { "Cartridge.dll", output, "dotnet", "snes_app_loader.dll" }.Concat(loaderArgs))
+            foreach (string arg in new[] { "Cartridge.dll", outFile, "dotnet", "snes_app_loader.dll" }.Concat(loaderArgs))
             {
                 start.ArgumentList.Add(arg);
             }
@@ -49,8 +51,6 @@ namespace snes_app_loader.Tests
             rom[0x7FD8] = 0x03;
             rom[0x7FD9] = 0x33;
             new byte[] { 1, 2, 3, 4 }.CopyTo(rom, 0x7FB2);
-            string output = Path.Combine(folder, "flash.bin");
-
             string printed = upload(output, image("game.sfc", rom));
 
             Assert.Contains("ROM type: LOROM", printed);
@@ -68,8 +68,6 @@ namespace snes_app_loader.Tests
             new Random(2).NextBytes(rom);
             new byte[] { 0x12, 0x34, 0xED, 0xCB }.CopyTo(rom, 0xFFDC);
             rom[0xFFD7] = 0x0A;
-            string output = Path.Combine(folder, "flash.bin");
-
             string printed = upload(output, image("game.smc", new byte[512].Concat(rom).ToArray()));
 
             Assert.Contains("512b header", printed);
@@ -89,8 +87,6 @@ namespace snes_app_loader.Tests
             byte[] os = new byte[96 * 1024];
             new Random(3).NextBytes(os);
             "SEOS"u8.ToArray().CopyTo(os, 32690);
-            string output = Path.Combine(folder, "flash.bin");
-
             string printed = upload(output, image("os.bin", os));
 
             Assert.Contains("OS upload...", printed);
@@ -115,8 +111,6 @@ namespace snes_app_loader.Tests
         [Fact]
         public void ReportsFileThatCannotBeReadOrIsTooShort()
         {
-            string output = Path.Combine(folder, "flash.bin");
-
             Assert.StartsWith("ERROR: ", upload(output, image("short.bin", new byte[32690])).Split('\n')[^2]);
             Assert.Empty(File.ReadAllBytes(output));
             Assert.StartsWith("ERROR: ", upload(output, Path.Combine(folder, "missing.bin")).Split('\n')[^2]);
