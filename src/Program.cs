@@ -142,7 +142,8 @@ namespace snes_app_loader
 
             //ram size
             fileheader[7] = filedata[org - 40];
-            Console.WriteLine("RAM size: " + Math.Pow(2, fileheader[7]) + "k");
+            // A size byte of zero means the cartridge has no RAM.
+            Console.WriteLine("RAM size: " + (fileheader[7] == 0 ? 0 : Math.Pow(2, fileheader[7])) + "k");
 
             //advanced flash features
             fileheader[10] = filedata[org - 39];
