@@ -115,13 +115,13 @@ namespace snes_app_loader
             // Reads the two 16-bit values at 0xFFDC and 0xFFDE in the HiROM header spot; HiROM is
             // assumed only when one is the bitwise complement of the other and it is not an
             // all-0/all-1 pattern such as blank or filler data would give.
-            ushort int16 = (ushort)(filedata[0xFFDC] << 8 | filedata[0xFFDD]);
+            ushort checksumComplement = (ushort)(filedata[0xFFDC] << 8 | filedata[0xFFDD]);
             ushort srom_checksum = (ushort)(filedata[0xFFDE] << 8 | filedata[0xFFDF]);
             srom_checksum ^= 0xffff;
 
             bool hiRom = false;
 
-            if ((int16 == srom_checksum) && (int16 != 0xffff) && (int16 != 0x0000) && (int16 != 0xff00) && (int16 != 0x00ff))
+            if ((checksumComplement == srom_checksum) && (checksumComplement != 0xffff) && (checksumComplement != 0x0000) && (checksumComplement != 0xff00) && (checksumComplement != 0x00ff))
             {
                 hiRom = true;
                 Console.WriteLine("ROM type: HIROM");
