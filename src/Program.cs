@@ -234,7 +234,7 @@ namespace snes_app_loader
 
             response = (byte)port.ReadByte();
 
-            DateTime writeStartrTime = DateTime.Now;
+            DateTime writeStartTime = DateTime.Now;
 
             if (response != CMD_OK)
             {
@@ -262,10 +262,10 @@ namespace snes_app_loader
             long totalTime = (DateTime.Now.Ticks - uploadStartTime.Ticks) / TimeSpan.TicksPerMillisecond;
             Console.WriteLine("time total: " + totalTime);
 
-            long writeTime = (DateTime.Now.Ticks - writeStartrTime.Ticks) / TimeSpan.TicksPerMillisecond;
+            long writeTime = (DateTime.Now.Ticks - writeStartTime.Ticks) / TimeSpan.TicksPerMillisecond;
             Console.WriteLine("time write: " + writeTime);
 
-            long elapsed = (DateTime.Now.Ticks - writeStartrTime.Ticks) / TimeSpan.TicksPerMillisecond;
+            long elapsed = (DateTime.Now.Ticks - writeStartTime.Ticks) / TimeSpan.TicksPerMillisecond;
             // Speed counts only the time after the erase finished; a zero elapsed time yields a
             // meaningless value.
             long speedBPS = (int)(filedata.Length / ((float)elapsed / 1000.0f));
