@@ -32,10 +32,8 @@ namespace snes_app_loader
 
             try
             {
-                byte[] filedata = null;
-
                 FileStream f = File.OpenRead(args[0]);
-                filedata = new byte[f.Length];
+                byte[] filedata = new byte[f.Length];
                 int bytesRead = 0;
 
                 while (bytesRead < f.Length)
@@ -90,7 +88,7 @@ namespace snes_app_loader
 
             // A length that is 512 more than a multiple of 1024 means a leading 512-byte copier
             // header; it is stripped and flag byte 8 is set for the device.
-            if (filedata.Length % (1024) == 512)
+            if (filedata.Length % 1024 == 512)
             {
                 byte[] data = new byte[filedata.Length - 512];
 
