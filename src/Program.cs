@@ -276,8 +276,8 @@ namespace snes_app_loader
             bool needsClosing = false;
             string[] ports = SerialPort.GetPortNames();
 
-            // Every port is tried; a port that answers 'k' stays open, and a later successful port
-            // replaces the earlier one, since the same SerialPort object is reused.
+            // Every port is tried; the first port that answers 'k' stays open, and since the same
+            // SerialPort object is reused, setting PortName for a later port throws and is skipped.
             for (int i = 0; i < ports.Length; i++)
             {
                 try
